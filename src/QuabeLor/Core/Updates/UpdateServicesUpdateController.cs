@@ -501,7 +501,7 @@ namespace QuabeLor.Core.Updates
                             // Without the host assembly version, the controller's version is moved
                             // to the new one by hand so the next check compares against it.
                             if (!Updater.UseHostAssemblyVersion)
-                                Updater.Version = Updater.CurrentUpdate.Version;
+                                Version = Updater.CurrentUpdate.Version;
 
                             // On success with a listener, the state is reset before UpdateEnd runs
                             // and the method returns early, so the shared reset below is skipped.
