@@ -28,11 +28,11 @@ namespace Updates.Tests
             File.WriteAllText(Path.Combine(appFolder, "App.dll"), "");
         }
 
-        private void Package(string name, string entry = "readme.txt")
+        private void Package(string name)
         {
             using (ZipArchive zip = ZipFile.Open(Path.Combine(packages, name), ZipArchiveMode.Create))
             {
-                using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                using (var writer = new StreamWriter(zip.CreateEntry("readme.txt").Open()))
                     writer.Write(name);
             }
         }

@@ -145,23 +145,28 @@ namespace Kjs.AppLife.Update.Controller
             hostAssemblyLocation = location;
         }
 
-        public void CheckForUpdateAsync()
+        /// <summary>Runs work on a worker thread, then hands its error, or null, to completed.</summary>
+        private static void RunAsync(Action work, Action<Exception> completed)
         {
             Task.Run(() =>
             {
                 Exception error = null;
                 try
                 {
-                    CurrentUpdate = FindUpdate();
+                    work();
                 }
                 catch (Exception ex)
                 {
                     error = ex;
                 }
-                var handler = CheckForUpdateCompleted;
-                if (handler != null)
-                    handler(this, new CheckForUpdateCompletedEventArgs(error));
+                completed(error);
             });
+        }
+
+        public void CheckForUpdateAsync()
+        {
+            RunAsync(() => CurrentUpdate = FindUpdate(),
+                error => CheckForUpdateCompleted?.Invoke(this, new CheckForUpdateCompletedEventArgs(error)));
         }
 
         private Update FindUpdate()
@@ -194,26 +199,15 @@ namespace Kjs.AppLife.Update.Controller
         /// <summary>Copies the current update's package into a download folder under the temp folder.</summary>
         public void DownloadUpdateAsync()
         {
-            Task.Run(() =>
+            RunAsync(() =>
             {
-                Exception error = null;
-                try
-                {
-                    string folder = Path.Combine(Path.GetTempPath(), "Kjs.AppLife.Update", ApplicationId.ToString());
-                    Directory.CreateDirectory(folder);
-                    string target = Path.Combine(folder, Path.GetFileName(CurrentUpdate.PackagePath));
-                    File.Copy(CurrentUpdate.PackagePath, target, true);
-                    CurrentUpdate.DownloadedPath = target;
-                    CurrentUpdate.IsDownloaded = true;
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-                var handler = DownloadUpdateCompleted;
-                if (handler != null)
-                    handler(this, new AsyncCompletedEventArgs(error, false, null));
-            });
+                string folder = Path.Combine(Path.GetTempPath(), "Kjs.AppLife.Update", ApplicationId.ToString());
+                Directory.CreateDirectory(folder);
+                string target = Path.Combine(folder, Path.GetFileName(CurrentUpdate.PackagePath));
+                File.Copy(CurrentUpdate.PackagePath, target, true);
+                CurrentUpdate.DownloadedPath = target;
+                CurrentUpdate.IsDownloaded = true;
+            }, error => DownloadUpdateCompleted?.Invoke(this, new AsyncCompletedEventArgs(error, false, null)));
         }
 
         /// <summary>
