@@ -126,6 +126,22 @@ namespace Updates.Tests
         }
 
         [Fact]
+        public void StopDuringCheckLeavesNoUpdateRunning()
+        {
+            var controller = new UpdateServicesUpdateController(Guid.NewGuid().ToString(), "App", false, Path.Combine(root, "updates"), "App");
+            controller.OverrideAssemblyLocation(Path.Combine(appFolder, "App.dll"));
+            controller.UseHostAssemblyVersion = false;
+            controller.Version = new Version(1, 0, 0, 0);
+
+            // Stop comes while the check started by Start is still under way; a later Start can
+            // check again only from Idle.
+            controller.Start();
+            controller.Stop();
+
+            Assert.False(controller.IsRunning);
+        }
+
+        [Fact]
         public void FileThatCannotBeWrittenFailsApply()
         {
             Package("2.0.0.0.zip");

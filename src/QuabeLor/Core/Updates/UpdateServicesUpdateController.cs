@@ -285,7 +285,14 @@ namespace QuabeLor.Core.Updates
         {
             timer.Stop();
             if (Updater != null)
+            {
+                // A check or download still under way must not report back and rearm the timer,
+                // and the state goes back to Idle so that the next Start checks again.
+                Updater.CheckForUpdateCompleted -= Controller_CheckForUpdateCompleted;
+                Updater.DownloadUpdateCompleted -= Controller_DownloadUpdateCompleted;
                 Updater.Dispose();
+            }
+            mUpdateProcessState = UpdateProcessState.Idle;
         }
 
         private void startCheckForUpdates()
