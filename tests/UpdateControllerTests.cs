@@ -37,12 +37,19 @@ namespace Updates.Tests
             }
         }
 
-        private UpdateServicesUpdateController Run(Func<Version, bool> existePedido = null, string location = null, bool endExpected = true)
+        /// <summary>A controller for the app at version 1.0.0.0, reading packages from location or the temp update folder.</summary>
+        private UpdateServicesUpdateController NewController(string location = null)
         {
             var controller = new UpdateServicesUpdateController(Guid.NewGuid().ToString(), "App", false, location ?? Path.Combine(root, "updates"), "App");
             controller.OverrideAssemblyLocation(Path.Combine(appFolder, "App.dll"));
             controller.UseHostAssemblyVersion = false;
             controller.Version = new Version(1, 0, 0, 0);
+            return controller;
+        }
+
+        private UpdateServicesUpdateController Run(Func<Version, bool> existePedido = null, string location = null, bool endExpected = true)
+        {
+            var controller = NewController(location);
             controller.ExistePedido = existePedido;
             controller.StartCheck += () => raised.Add("StartCheck");
             controller.UpdateStart += () => raised.Add("UpdateStart");
@@ -128,10 +135,7 @@ namespace Updates.Tests
         [Fact]
         public void StopDuringCheckLeavesNoUpdateRunning()
         {
-            var controller = new UpdateServicesUpdateController(Guid.NewGuid().ToString(), "App", false, Path.Combine(root, "updates"), "App");
-            controller.OverrideAssemblyLocation(Path.Combine(appFolder, "App.dll"));
-            controller.UseHostAssemblyVersion = false;
-            controller.Version = new Version(1, 0, 0, 0);
+            var controller = NewController();
 
             // Stop comes while the check started by Start is still under way; a later Start can
             // check again only from Idle.
