@@ -48,8 +48,6 @@ namespace Updates.Common
         {
             try
             {
-                bool exists = System.IO.Directory.Exists(directory);
-                string fullpath = Path.GetFullPath(directory);
                 string[] files = Directory.GetFiles(directory, "*.*", SearchOption.AllDirectories);
                 foreach (string file in files)
                 {
