@@ -125,7 +125,7 @@ namespace QuabeLor.Core.Updates
             SharedProperties = new Dictionary<string, string>();
             // 2 Minutos
             timer.Interval = 2 * 60 * 1000;
-            timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
+            timer.Elapsed += timer_Elapsed;
             // AutoReset is off so the timer fires once; each path through the cycle calls Start or
             // timer.Start again, which keeps checks from overlapping.
             timer.AutoReset = false;
